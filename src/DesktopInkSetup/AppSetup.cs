@@ -57,9 +57,11 @@ public sealed class Engine {
         if (old > me) throw new IOException("新しい版がインストール済みです。古い版への上書きはできません。");
         return old == me ? "修復・再インストール" : "アップデート";
     }
+    // The program's own WScript.Shell stands in where there is no COM; only COM objects are released.
+    static void Release(object o) { if (Marshal.IsComObject(o)) Marshal.FinalReleaseComObject(o); }
     void Shortcut(string file, string target) {
         Directory.CreateDirectory(Path.GetDirectoryName(file));
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
+        Type t = Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell");
         object shell = Activator.CreateInstance(t);
         object link = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { file });
         try {
@@ -67,15 +69,15 @@ public sealed class Engine {
             lt.InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { target });
             lt.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { App });
             lt.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
-        } finally { Marshal.FinalReleaseComObject(link); Marshal.FinalReleaseComObject(shell); }
+        } finally { Release(link); Release(shell); }
     }
     bool IsOurShortcut(string f) {
         if (!File.Exists(f)) return false;
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
+        Type t = Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell");
         object shell = Activator.CreateInstance(t), link = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { f });
         // A link counts as ours when its target's directory equals App, compared without case.
         try { string target = (string)link.GetType().InvokeMember("TargetPath", BindingFlags.GetProperty, null, link, null); return string.Equals(Path.GetDirectoryName(target), App, StringComparison.OrdinalIgnoreCase); }
-        finally { Marshal.FinalReleaseComObject(link); Marshal.FinalReleaseComObject(shell); }
+        finally { Release(link); Release(shell); }
     }
     /// <summary>
     /// Keys are case-insensitive, and Distinct prevents a duplicate-key exception when two paths
