@@ -25,7 +25,7 @@ public class Sandbox : IDisposable
         Engine.RegistryName = @"Software\DesktopInkSetupTest\" + Guid.NewGuid().ToString("N");
     }
 
-    public string Home(string path) { return Path.Combine(new[] { Dir }.Concat(path.Split('/')).ToArray()); }
+    public string Home(string path) { return Path.Combine(Dir, path); }
 
     public Process Start(string exe, string args)
     {
