@@ -96,6 +96,10 @@ public class JobTests
         {
             Assert.Equal(0, s.Run("--self-test"));
             Assert.StartsWith("PASS", File.ReadAllText(Path.Combine(s.Dir, "installer-test-result.txt")));
+            // A working folder where the result can't be written: exit code 1, and no crash.
+            File.Delete(Path.Combine(s.Dir, "installer-test-result.txt")); Directory.CreateDirectory(Path.Combine(s.Dir, "installer-test-result.txt"));
+            Assert.Equal(1, s.Run("--self-test"));
+            Assert.DoesNotContain("Unhandled Exception", s.Errors.ToString());
         }
     }
 

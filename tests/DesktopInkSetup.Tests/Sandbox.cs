@@ -17,6 +17,7 @@ public class Sandbox : IDisposable
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "DesktopInkSetup.Tests-" + Guid.NewGuid().ToString("N"));
     public readonly Engine Engine = new Engine { Test = true };
     public static readonly string SetupExe = typeof(Engine).Assembly.Location;
+    public readonly System.Text.StringBuilder Errors = new System.Text.StringBuilder();
 
     public Sandbox()
     {
@@ -29,15 +30,16 @@ public class Sandbox : IDisposable
 
     public Process Start(string exe, string args)
     {
-        var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, WorkingDirectory = Dir };
+        var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, WorkingDirectory = Dir, RedirectStandardError = true };
         foreach (string key in info.EnvironmentVariables.Keys.Cast<string>().Where(x => x.StartsWith("XDG_")).ToList()) info.EnvironmentVariables.Remove(key);
         info.EnvironmentVariables["HOME"] = Dir; info.EnvironmentVariables["TMPDIR"] = Home("tmp");
-        return Process.Start(info);
+        Process p = Process.Start(info); p.ErrorDataReceived += (_, e) => { lock (Errors) Errors.AppendLine(e.Data); }; p.BeginErrorReadLine();
+        return p;
     }
 
     public int Run(string args)
     {
-        using (Process p = Start(SetupExe, args)) { Assert.True(p.WaitForExit(120000), "setup did not exit: " + args); return p.ExitCode; }
+        using (Process p = Start(SetupExe, args)) { Assert.True(p.WaitForExit(120000), "setup did not exit: " + args); p.WaitForExit(); return p.ExitCode; }
     }
 
     public void Dispose()
