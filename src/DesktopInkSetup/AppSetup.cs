@@ -42,7 +42,7 @@ public sealed class Engine {
     public Installation Installed() {
         string marker = Path.Combine(App, "edition.xml");
         if (File.Exists(marker)) {
-            using (FileStream iso = File.OpenRead(marker)) { Installation current = (Installation)new System.Xml.Serialization.XmlSerializer(typeof(Installation)).Deserialize(SafeReader(iso)); if (current.Edition != "general") throw new IOException("別の版が存在します。相互上書きはできません。"); return current; }
+            using (FileStream stream = File.OpenRead(marker)) { Installation current = (Installation)new System.Xml.Serialization.XmlSerializer(typeof(Installation)).Deserialize(SafeReader(stream)); if (current.Edition != "general") throw new IOException("別の版が存在します。相互上書きはできません。"); return current; }
         }
         // An executable without edition.xml counts as general edition 1.1.4, so Mode reports an
         // update rather than a fresh install.
