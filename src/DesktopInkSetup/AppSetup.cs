@@ -52,7 +52,7 @@ public sealed class Engine {
     public string Mode() {
         Installation current = Installed();
         if (current == null) return "新規インストール";
-        Version old = new Version(current.Version), me = new Version("1.3.7");
+        Version old = new Version(current.Version), me = new Version(BuildProfile.Version);
         // Installing over a newer version is refused. An equal version is treated as a repair.
         if (old > me) throw new IOException("新しい版がインストール済みです。古い版への上書きはできません。");
         return old == me ? "修復・再インストール" : "アップデート";
@@ -143,7 +143,7 @@ public sealed class Engine {
                     using (Stream i = entry.Open()) using (FileStream o = File.Create(Path.Combine(stage, entry.FullName))) i.CopyTo(o);
                 }
             }
-            using (FileStream m = File.OpenRead(Path.Combine(stage, "edition.xml"))) { Installation n = (Installation)new System.Xml.Serialization.XmlSerializer(typeof(Installation)).Deserialize(SafeReader(m)); if (n.Edition != "general" || n.Version != "1.3.7") throw new IOException("版の種類またはバージョンが一致しません。"); }
+            using (FileStream m = File.OpenRead(Path.Combine(stage, "edition.xml"))) { Installation n = (Installation)new System.Xml.Serialization.XmlSerializer(typeof(Installation)).Deserialize(SafeReader(m)); if (n.Edition != "general" || n.Version != BuildProfile.Version) throw new IOException("版の種類またはバージョンが一致しません。"); }
             // Preflight and Writable clear read-only flags. Because this runs after the attributes
             // were captured, Restore puts those flags back.
             Preflight(); foreach (string l in Links) Writable(l);
@@ -160,7 +160,7 @@ public sealed class Engine {
             // even when shortcut is false, so an update keeps it. The two menu links are always
             // rewritten.
             if (shortcut || File.Exists(Links[0])) Shortcut(Links[0], Path.Combine(App, "DesktopInk.exe")); Shortcut(Links[1], Path.Combine(App, "DesktopInk.exe")); Shortcut(Links[2], Path.Combine(App, "Uninstall.exe"));
-            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RegistryName)) { k.SetValue("DisplayName", "DesktopInk 一般向け"); k.SetValue("DisplayVersion", "1.3.7"); k.SetValue("Publisher", "DesktopInk"); k.SetValue("InstallLocation", App); k.SetValue("DisplayIcon", Path.Combine(App, "DesktopInk.exe")); k.SetValue("UninstallString", "\"" + Path.Combine(App, "Uninstall.exe") + "\""); k.SetValue("NoModify", 1, RegistryValueKind.DWord); k.SetValue("NoRepair", 0, RegistryValueKind.DWord); }
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RegistryName)) { k.SetValue("DisplayName", "DesktopInk 一般向け"); k.SetValue("DisplayVersion", BuildProfile.Version); k.SetValue("Publisher", "DesktopInk"); k.SetValue("InstallLocation", App); k.SetValue("DisplayIcon", Path.Combine(App, "DesktopInk.exe")); k.SetValue("UninstallString", "\"" + Path.Combine(App, "Uninstall.exe") + "\""); k.SetValue("NoModify", 1, RegistryValueKind.DWord); k.SetValue("NoRepair", 0, RegistryValueKind.DWord); }
         } catch (Exception e) {
             var failures = Restore(old, oldAttr);
             // The key is dropped and rebuilt with each value's original kind. If no key existed
