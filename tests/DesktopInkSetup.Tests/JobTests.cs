@@ -9,8 +9,8 @@ using DesktopInkSetup;
 using Xunit;
 
 /// <summary>
-/// One test a job of ../shared/JOBS.md, through the wizard, the engine or the built setup as a
-/// user starts it.
+/// One test for each thing a user starts the setup for, through the wizard, the engine or the
+/// built setup as a user starts it.
 /// </summary>
 public class JobTests
 {
